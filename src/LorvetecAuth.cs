@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using SplitMediaLabs.StreamingSdk;
 using SplitMediaLabs.Xsplit.AddinFramework;
-using SplitMediaLabs.Xsplit.AddinFramework.ClipClasses;
 using System.Web;
 using System.Xml.Linq;
 using System.Threading;
