@@ -3,6 +3,7 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using System.Xml.Linq;
 using SplitMediaLabs.StreamingSdk;
 using SplitMediaLabs.Xsplit.AddinFramework;
 
@@ -11,10 +12,12 @@ namespace XSplitHost
     public class AddinHost : IAddinHost
     {
         readonly string mediaLibVersion;
+        readonly LimelightIngest ingest;
 
-        public AddinHost(string mediaLibVersion)
+        public AddinHost(string mediaLibVersion, LimelightIngest ingest)
         {
             this.mediaLibVersion = mediaLibVersion;
+            this.ingest = ingest;
         }
 
         public string GetProperty(string name)
@@ -22,10 +25,26 @@ namespace XSplitHost
             return name == "medialibversion" ? mediaLibVersion : null;
         }
 
-        // the bandwidth test has no ingest server to connect to yet
+        // "startbwtest" connects to the ingest server and hands the callback its answer as an RTMP
+        // command; "stopbwtest" ends the test, which nothing outlives here
         public object CallFunction2(string name, params object[] args)
         {
-            return null;
+            if (name != "startbwtest")
+                return null;
+
+            var streamArgs = (StartStreamArgs)args[0];
+            var answer = ingest.Connect(streamArgs.Channel.PreferredRtmpUrl);
+            var cmd = new XElement("rtmpcmd",
+                new XElement("value", new XAttribute("type", 3),
+                    RtmpString("code", answer[0]),
+                    RtmpString("description", answer[1])));
+            ((Action<string>)args[1])(cmd.ToString());
+            return true;
+        }
+
+        static XElement RtmpString(string name, string value)
+        {
+            return new XElement("value", new XAttribute("type", 2), new XAttribute("name", name), new XAttribute("value", value));
         }
 
         public StreamAuth LoadAddin()
@@ -34,7 +53,7 @@ namespace XSplitHost
             return (StreamAuth)Activator.CreateInstance(type, this);
         }
 
-        // <rtmp url> <username> <password> <stream name> <media library version> [max bitrate]
+        // <rtmp url> <username> <password> <stream name> <media library version> [max bitrate] [ingest password]
         public static void Main(string[] args)
         {
             var channel = new Channel
@@ -45,7 +64,8 @@ namespace XSplitHost
                 StreamName = args[3],
                 MaxBitrate = args.Length > 5 ? args[5] : null
             };
-            var addin = new AddinHost(args[4]).LoadAddin();
+            var ingest = new LimelightIngest(channel.Username, args.Length > 6 ? args[6] : channel.Password);
+            var addin = new AddinHost(args[4], ingest).LoadAddin();
             addin.Channel = channel;
 
             Console.WriteLine("CheckRtmp: {0}", addin.CheckRtmp());

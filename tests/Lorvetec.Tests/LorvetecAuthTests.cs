@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using SplitMediaLabs.StreamingSdk;
 using Xunit;
 using XSplitHost;
@@ -7,11 +8,12 @@ namespace Lorvetec.Tests
     public class LorvetecAuthTests
     {
         const string Url = "rtmp://live.example.com/app";
+        const string LimelightUrl = "rtmp://dacastmmd.fc.llnwd.net/dacastmmd";
 
-        // the add-in as the host loads it, holding alice's channel
-        static StreamAuth Load(string rtmpUrl, string mediaLibVersion = "2.0.2116.1203", string maxBitrate = "2500k")
+        // the add-in as the host loads it, holding alice's channel; the ingest server knows alice by ingestPassword
+        static StreamAuth Load(string rtmpUrl, string mediaLibVersion = "2.0.2116.1203", string maxBitrate = "2500k", string ingestPassword = "secret")
         {
-            var addin = new AddinHost(mediaLibVersion).LoadAddin();
+            var addin = new AddinHost(mediaLibVersion, new LimelightIngest("alice", ingestPassword)).LoadAddin();
             addin.Channel = new Channel
             {
                 RtmpUrl = rtmpUrl,
@@ -85,6 +87,25 @@ namespace Lorvetec.Tests
             Assert.Equal("alice", addin.Channel.RtmpConfig["rtmp_user"]);
             Assert.Equal("secret", addin.Channel.RtmpConfig["rtmp_pwd"]);
             Assert.Equal("inline", addin.Channel.RtmpConfig["rtmp_args"]);
+        }
+
+        [Fact]
+        public void DaCastLogsInWithTheLimelightChallenge()
+        {
+            var addin = Load(LimelightUrl, "2.0.2000.1");
+            var streamArgs = Start(addin);
+
+            Assert.False(streamArgs.Cancel);
+            Assert.Matches("^" + Regex.Escape(LimelightUrl + "/_definst_?authmod=llnw&user=alice&nonce=")
+                + "[0-9a-f]+&nc=00000001&cnonce=[0-9a-f]{8}&response=[0-9a-f]{32}$", addin.Channel.PreferredRtmpUrl);
+            Assert.Equal("none", addin.Channel.RtmpConfig["rtmp_auth"]);
+            Assert.Equal("inline", addin.Channel.RtmpConfig["rtmp_args"]);
+        }
+
+        [Fact]
+        public void RefusedLimelightLoginCancelsTheStart()
+        {
+            Assert.True(Start(Load(LimelightUrl, "2.0.2000.1", ingestPassword: "wrong")).Cancel);
         }
     }
 }
