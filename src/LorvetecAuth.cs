@@ -74,8 +74,7 @@ namespace Lorvetec
                 if (useMediaInputAuth)
                 {
                     var currentip = ":" + Utils.CurrentIP + ":";
-                    var un = channel.Username;
-                    var streamingusername = "encoder" + currentip + un;
+                    var streamingusername = "encoder" + currentip + channel.Username;
                     var uriBuilder = new UriBuilder(channel.RtmpUrl.Replace(streamingusername, ""));
                     var queryString = HttpUtility.ParseQueryString(uriBuilder.Query);
 
