@@ -157,7 +157,7 @@ namespace Lorvetec
             var cnonce = BitConverter.ToUInt32(cnonceBytes, 0).ToString("x8");
             var nc = (1).ToString("x8");
             var channel = llStreamArgs.Channel;
-            var ha1segment1 = channel.Username + ":live:" + channel.Password;
+            var ha1segment = channel.Username + ":live:" + channel.Password;
             var ha2segment = "publish:/" + llShortname + "/" + llSubaccount;
 
             using (var md5 = new MD5CryptoServiceProvider())
@@ -165,7 +165,7 @@ namespace Lorvetec
                 Func<string, string> getHash = (s) => BitConverter.
                     ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(s))).Replace("-", "").ToLower();
 
-                var response = getHash(getHash(ha1segment1) + ":" + nonce + ":" + nc + ":" + cnonce + ":"
+                var response = getHash(getHash(ha1segment) + ":" + nonce + ":" + nc + ":" + cnonce + ":"
                                         + "auth" + ":" + getHash(ha2segment));
 
                 channel.PreferredRtmpUrl += "&nonce=" + nonce
@@ -302,8 +302,8 @@ namespace Lorvetec
                         {
                             foreach (var attFilter in attFilters)
                             {
-                                var msplit = attFilter.Split(new[] { '=' }, 2);
-                                result = e.Attribute(msplit[0]).Value.Equals(msplit[1], StringComparison.InvariantCultureIgnoreCase);
+                                var filterParts = attFilter.Split(new[] { '=' }, 2);
+                                result = e.Attribute(filterParts[0]).Value.Equals(filterParts[1], StringComparison.InvariantCultureIgnoreCase);
 
                                 if  (!result) // break if condition check fails
                                     break;
